@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.EntityClient;
 using System.Data.SqlClient;
 using System.IO;
-using System.Web;
 
 namespace Testing.Core
 {
@@ -71,7 +70,7 @@ namespace Testing.Core
             var builder = CreateBuilder();
             if (!string.IsNullOrEmpty(builder.AttachDBFilename))
             {
-                var file = builder.AttachDBFilename.Replace(@"|DataDirectory|", VirtualPathUtility.AppendTrailingSlash(Environment.CurrentDirectory));
+                var file = builder.AttachDBFilename.Replace(@"|DataDirectory|", Environment.CurrentDirectory + Path.DirectorySeparatorChar);
                 var name = Path.GetFileNameWithoutExtension(file);
                 return name;
             }
