@@ -17,7 +17,7 @@ namespace Testing.Core
 
         public static String ResolveAssetPath(String name, String extension)
         {
-            return Path.GetFullPath(String.Format(@".\{0}.{1}", name, extension));
+            return Path.GetFullPath(String.Format(@"{0}.{1}", name, extension));
         }
     }
 }
