@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 
 namespace Testing.Core.Tests
@@ -13,15 +14,46 @@ namespace Testing.Core.Tests
         {
             public readonly List<string> Lines = new List<string>();
 
-            public override IDictionary Properties { get { return new Hashtable(); } }
-            public override DbConnection DataConnection { get { return null; } }
-            public override DataRow DataRow { get { return null; } }
-            public override void AddResultFile(string fileName) { }
-            public override void Write(string message) { }
-            public override void Write(string format, params object[] args) { }
-            public override void WriteLine(string message) { Lines.Add(message); }
-            public override void WriteLine(string format, params object[] args) { Lines.Add(string.Format(format, args)); }
-            public override void DisplayMessage(MessageLevel messageLevel, string message) { }
+            public override IDictionary Properties
+            {
+                get { return new Hashtable(); }
+            }
+
+            public override DbConnection DataConnection
+            {
+                get { return null; }
+            }
+
+            public override DataRow DataRow
+            {
+                get { return null; }
+            }
+
+            public override void AddResultFile(string fileName)
+            {
+            }
+
+            public override void Write(string message)
+            {
+            }
+
+            public override void Write(string format, params object[] args)
+            {
+            }
+
+            public override void WriteLine(string message)
+            {
+                Lines.Add(message);
+            }
+
+            public override void WriteLine(string format, params object[] args)
+            {
+                Lines.Add(string.Format(format, args));
+            }
+
+            public override void DisplayMessage(MessageLevel messageLevel, string message)
+            {
+            }
         }
 
         [TestMethod]
@@ -37,8 +69,8 @@ namespace Testing.Core.Tests
 
             Assert.IsTrue(ran);
             Assert.AreEqual(2, context.Lines.Count);
-            StringAssert.Matches(context.Lines[0], new System.Text.RegularExpressions.Regex(@"^Timer answer: \[[\d.]+ms\]$"));
-            StringAssert.Matches(context.Lines[1], new System.Text.RegularExpressions.Regex(@"^Timer void: \[[\d.]+ms\]$"));
+            StringAssert.Matches(context.Lines[0], new Regex(@"^Timer answer: \[[\d.]+ms\]$"));
+            StringAssert.Matches(context.Lines[1], new Regex(@"^Timer void: \[[\d.]+ms\]$"));
         }
     }
 }
