@@ -20,8 +20,8 @@ namespace Testing.Core.Tests
                     AppDomain.Unload(domain);
                     foreach (var name in names)
                     {
-                        Assert.IsTrue(File.Exists(Mdf(name, "mdf")), name);
-                        File.Delete(Mdf(name, "mdf"));
+                        Assert.IsTrue(File.Exists(DatabaseFile(name, "mdf")), name);
+                        File.Delete(DatabaseFile(name, "mdf"));
                     }
                 }
             }
@@ -29,13 +29,13 @@ namespace Testing.Core.Tests
             {
                 foreach (var name in names)
                 {
-                    File.Delete(Mdf(name, "mdf"));
-                    File.Delete(Mdf(name, "ldf"));
+                    File.Delete(DatabaseFile(name, "mdf"));
+                    File.Delete(DatabaseFile(name, "ldf"));
                 }
             }
         }
 
-        private static string Mdf(string name, string extension)
+        private static string DatabaseFile(string name, string extension)
         {
             return string.Format(@"{0}\{1}.{2}", Environment.CurrentDirectory, name, extension);
         }
