@@ -71,8 +71,7 @@ namespace Testing.Core
             if (!string.IsNullOrEmpty(builder.AttachDBFilename))
             {
                 var file = builder.AttachDBFilename.Replace(@"|DataDirectory|", Environment.CurrentDirectory + Path.DirectorySeparatorChar);
-                var name = Path.GetFileNameWithoutExtension(file);
-                return name;
+                return Path.GetFileNameWithoutExtension(file);
             }
 
             return builder.InitialCatalog;
@@ -90,12 +89,9 @@ namespace Testing.Core
             {
                 case @"System.Data.EntityClient":
                     var entBuilder = new EntityConnectionStringBuilder(ConnectionString);
-                    var entStringBUilder = new SqlConnectionStringBuilder(entBuilder.ProviderConnectionString);
-
-                    return entStringBUilder;
+                    return new SqlConnectionStringBuilder(entBuilder.ProviderConnectionString);
                 default:
-                    var builder = new SqlConnectionStringBuilder(ConnectionString);
-                    return builder;
+                    return new SqlConnectionStringBuilder(ConnectionString);
             }
         }
 
@@ -110,7 +106,7 @@ namespace Testing.Core
 
         private String ResolveKillProcessesCommand()
         {
-            var command = @"
+            return @"
 				USE master
 
 				DECLARE @spid int
@@ -121,13 +117,12 @@ namespace Testing.Core
 					SELECT @spid = min(spid) from master.dbo.sysprocesses where dbid = db_id(@dbname) AND spid > @spid
 				END
 				";
-            return command;
         }
 
         private String ResolveCreateCommandText()
         {
             var name = ResolveDatabaseName();
-            var creator = string.Format(@"
+            return string.Format(@"
 				IF NOT EXISTS( select * from sys.databases where name = '{0}' )
 				BEGIN
 					CREATE DATABASE ""{2}"" ON PRIMARY
@@ -144,13 +139,11 @@ namespace Testing.Core
 					FILEGROWTH = 10% )
 					SELECT 1
 				END", name.Replace("'", "''"), Environment.CurrentDirectory.Replace("'", "''"), name.Replace("\"", "\"\""));
-            return creator;
         }
 
         private String ResolveDatabaseFilePath()
         {
-            var path = string.Format(@"{1}\{0}.mdf", ResolveDatabaseName(), Environment.CurrentDirectory);
-            return path;
+            return string.Format(@"{1}\{0}.mdf", ResolveDatabaseName(), Environment.CurrentDirectory);
         }
         #region Implementation of IDisposable
 
